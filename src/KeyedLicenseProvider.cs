@@ -124,5 +124,48 @@ namespace Licensing
         /// </summary>
         [DllImport("iphlpapi.dll", EntryPoint = "GetAdaptersInfo", CharSet = CharSet.Ansi)]
         internal static extern int GetAdaptersInfo(IntPtr adapterInfo, ref long bufferLength);
+
+        /// <summary>
+        /// Grants a license when SignatureData is an RSA SHA-256 signature of LicenseKey under the
+        /// public key in PublicKeyBlob (a CryptoAPI key blob); refuses otherwise.
+        /// </summary>
+        public override License GetLicense(LicenseContext context, Type type, object instance, bool allowExceptions)
+        {
+            if (LicenseKey != null && SignatureData != null && PublicKeyBlob != null)
+            {
+                using (System.Security.Cryptography.RSACryptoServiceProvider rsa = new System.Security.Cryptography.RSACryptoServiceProvider())
+                {
+                    rsa.ImportCspBlob(PublicKeyBlob);
+                    if (rsa.VerifyData(LicenseKey, "SHA256", SignatureData))
+                    {
+                        return new KeyedLicense(Convert.ToBase64String(LicenseKey));
+                    }
+                }
+            }
+            if (allowExceptions)
+            {
+                throw new LicenseException(type, instance);
+            }
+            return null;
+        }
+
+        private class KeyedLicense : License
+        {
+            private string key;
+
+            public KeyedLicense(string key)
+            {
+                this.key = key;
+            }
+
+            public override string LicenseKey
+            {
+                get { return key; }
+            }
+
+            public override void Dispose()
+            {
+            }
+        }
     }
 }
